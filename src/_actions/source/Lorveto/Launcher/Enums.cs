@@ -1,0 +1,13 @@
+namespace FentaTec
+{
+    public enum UpdateState
+    {
+        Checking,
+        NotInstalled,
+        UpdateAvailable,
+        UpToDate,
+        Offline,
+        Working,
+        Error
+    }
+}
