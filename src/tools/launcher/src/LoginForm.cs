@@ -12,7 +12,7 @@ namespace FentaTec {
         readonly LoginFlow flow;
         readonly Font bodyFont, headFont;
 
-        static readonly Color Ink = Color.FromArgb(20, 25, 36), Field = Color.FromArgb(14, 18, 27),
+        internal static readonly Color Ink = Color.FromArgb(20, 25, 36), Field = Color.FromArgb(14, 18, 27),
                               TextCol = Color.FromArgb(232, 236, 243), Dim = Color.FromArgb(154, 163, 181),
                               Gold = Color.FromArgb(201, 150, 43), Bad = Color.FromArgb(255, 93, 108),
                               Good = Color.FromArgb(103, 227, 138);
@@ -22,7 +22,7 @@ namespace FentaTec {
         readonly Button primary, back, forgot, cancel, signup, resend;
         bool busy;
 
-        float S => DeviceDpi / 96f;
+        float S { get { using (var g = CreateGraphics()) return g.DpiX / 96f; } }
         int Px(float v) => (int)Math.Round(v * S);
 
         public LoginForm(Cognito cognito, string email, Font bodyFont, Font headFont) {
@@ -141,7 +141,7 @@ namespace FentaTec {
             email.ReadOnly = !flow.EmailEditable;
             email.ForeColor = flow.EmailEditable ? TextCol : Dim;
             lblPass.Text = flow.PasswordHint.ToUpperInvariant();
-            if (flow.Current != LoginFlow.Step.Code) { pass.Text = ""; pass2.Text = ""; }
+            if (flow.Current != LoginFlow.Step.ConfirmSignUp) { pass.Text = ""; pass2.Text = ""; }
 
             // Lay out the visible rows top to bottom in fixed slots.
             int y = Px(96);

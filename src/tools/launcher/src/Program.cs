@@ -20,7 +20,7 @@ namespace FentaTec {
 
             bool headless = Array.IndexOf(args, "--check") >= 0 || Array.IndexOf(args, "--update") >= 0 || Array.IndexOf(args, "--play") >= 0;
             if (headless) {
-                AttachConsole(-1);  // WinExe is GUI-subsystem; attach to the parent console so stdout shows.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) AttachConsole(-1);  // WinExe is GUI-subsystem; attach to the parent console so stdout shows.
                 return Headless(updater, args).GetAwaiter().GetResult();
             }
 
