@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Lorveto.Core;
 using Lorveto.Core.Auth;
 using Xunit;
@@ -42,5 +47,146 @@ class Fake : HttpMessageHandler
 	public static string Jwt(string claims)
 	{
 		return "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(claims)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+	}
+}
+
+/// <summary>A copy of the built launcher in a folder of its own, run under Mono as a user runs it.</summary>
+class LauncherCopy
+{
+	public readonly string Dir = Temp.Dir();
+
+	public LauncherCopy()
+	{
+		foreach (var f in new[] { "FentaTec.exe", "FentaTec.Core.dll" }) File.Copy(Path.Combine(Bin, f), Path.Combine(Dir, f));
+	}
+
+	public static string Bin { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+	public string Game { get { return Path.Combine(Dir, "Game"); } }
+	public string Log { get { var f = Path.Combine(Dir, "launcher.log"); return File.Exists(f) ? File.ReadAllText(f) : ""; } }
+
+	public (int code, string output) Run(params string[] args)
+	{
+		var p = Proc.Start("FentaTec.exe " + string.Join(" ", args), Dir);
+		string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+		Assert.True(p.WaitForExit(120000), "the launcher did not finish: " + output);
+		return (p.ExitCode, output);
+	}
+}
+
+static class Proc
+{
+	public static Process Start(string args, string dir)
+	{
+		return Process.Start(new ProcessStartInfo("mono", args) {
+			WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+	}
+}
+
+static class Wait
+{
+	public static void Until(Func<bool> done, int seconds = 60)
+	{
+		var end = DateTime.UtcNow.AddSeconds(seconds);
+		while (!done())
+		{
+			Assert.True(DateTime.UtcNow < end, "timed out");
+			Thread.Sleep(100);
+		}
+	}
+
+	/// <summary>The game stand-in's record of its starts, once there is one.</summary>
+	public static string Started(string game)
+	{
+		var f = Path.Combine(game, "started.txt");
+		Until(() => File.Exists(f));
+		return File.ReadAllText(f);
+	}
+}
+
+/// <summary>Game builds and the manifests over them, as a host would publish them.</summary>
+static class Builds
+{
+	/// <summary>A build folder: the game stand-in, a data file that changes with <paramref name="seed"/> and one that never does.</summary>
+	public static string Make(int seed)
+	{
+		var dir = Temp.Dir();
+		File.Copy(Path.Combine(LauncherCopy.Bin, "Lorveto.exe"), Path.Combine(dir, "Lorveto.exe"));
+		File.WriteAllBytes(Path.Combine(dir, "data.bin"), Bytes(seed));
+		File.WriteAllBytes(Path.Combine(dir, "same.bin"), Bytes(0));
+		return dir;
+	}
+
+	public static byte[] Bytes(int seed)
+	{
+		var b = new byte[300000];
+		new Random(seed).NextBytes(b);
+		return b;
+	}
+
+	/// <summary>Zips the build into <paramref name="site"/> and writes manifest.json beside it.</summary>
+	public static void Publish(string site, string version, string build, bool nested = false, bool index = false, string sha256 = null, string history = "[]")
+	{
+		string zip = Path.Combine(site, "Lorveto-" + version + ".zip");
+		var m = "{\"version\":\"" + version + "\",\"date\":\"2026-01-01\",\"notes\":\"Build " + version + "\",\"history\":" + history + ",\"url\":\"Lorveto-" + version + ".zip\",\"exe\":\"Lorveto.exe\"";
+		if (index)
+		{
+			File.WriteAllText(Path.Combine(build, "version.json"), "{\"version\":\"" + version + "\"}");
+			File.WriteAllText(Path.Combine(site, "index-" + version + ".json"), BuildIndex.Scan(build, version, "Lorveto.exe", null, null, null).ToJson(false));
+			m += ",\"index\":\"index-" + version + ".json\"";
+		}
+		using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+			foreach (var f in Directory.GetFiles(build)) z.CreateEntryFromFile(f, (nested ? "Lorveto/" : "") + Path.GetFileName(f));
+		File.WriteAllText(Path.Combine(site, "manifest.json"), m + ",\"sha256\":\"" + (sha256 ?? Chunker.Sha256(zip)) + "\",\"size\":" + new FileInfo(zip).Length + "}");
+	}
+}
+
+/// <summary>One UI thread, with its message loop, for every window of the tests.</summary>
+static class Ui
+{
+	static readonly Control marshal = Start();
+
+	static Control Start()
+	{
+		Control c = null;
+		var ready = new ManualResetEventSlim();
+		var t = new Thread(() => { c = new Control(); c.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+		t.SetApartmentState(ApartmentState.STA);
+		t.Start();
+		ready.Wait();
+		return c;
+	}
+
+	public static T Do<T>(Func<T> f) { return (T)marshal.Invoke(f); }
+
+	/// <summary>Returns at once, for what opens a modal window.</summary>
+	public static void Post(Action a) { marshal.BeginInvoke(a); }
+
+	public static IEnumerable<Control> All(Control c)
+	{
+		foreach (Control x in c.Controls)
+		{
+			yield return x;
+			foreach (var y in All(x)) yield return y;
+		}
+	}
+
+	public static string Text(Form f) { return Do(() => f.IsDisposed ? "(closed)" : string.Join("\n", All(f).Where(c => c.Visible).Select(c => c.Text))); }
+
+	public static void WaitFor(Form f, string text) { Wait.Until(() => Text(f).Contains(text)); }
+
+	public static void Click(Form f, string button) { Post(() => All(f).OfType<Button>().First(b => b.Visible && b.Text == button).PerformClick()); }
+
+	/// <summary>Types into the form's text boxes, in their order; null leaves one as it is.</summary>
+	public static void Fill(Form f, params string[] texts)
+	{
+		Do(() => { var boxes = All(f).OfType<TextBox>().ToList(); for (int i = 0; i < texts.Length; i++) if (texts[i] != null) boxes[i].Text = texts[i]; return 0; });
+	}
+
+	/// <summary>The open window of type T (a dialog, say) once it shows.</summary>
+	public static T Open<T>(Func<T, bool> which = null) where T : Form
+	{
+		T f = null;
+		Wait.Until(() => (f = Do(() => Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && (which == null || which(x))))) != null);
+		return f;
 	}
 }
