@@ -1,6 +1,7 @@
 // Stand-in for the host's publishing of a build folder: writes version.json into the build, then
 // Lorveto-<version>.zip, its build index and chunk files (with FentaTec.Core's BuildIndex.Scan,
-// as the launcher reads them) and manifest.json, whose "auth" section points at this host.
+// as the launcher reads them) and manifest.json, whose "auth" section points at this host (each
+// port a pool of its own).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,7 +32,7 @@ static class Publish
 			{ "version", version }, { "date", date }, { "notes", notes }, { "history", history },
 			{ "url", zipName }, { "sha256", Chunker.Sha256(zip) }, { "size", new FileInfo(zip).Length }, { "exe", exe }, { "index", indexName },
 			{ "auth", new Dictionary<string, object> {
-				{ "userPoolId", "local_StandIn" }, { "clientId", "launcher" }, { "endpoint", root + "cognito/" }, { "download", root + "download/" } } },
+				{ "userPoolId", "local_" + new Uri(root).Port }, { "clientId", "launcher" }, { "endpoint", root + "cognito/" }, { "download", root + "download/" } } },
 		};
 		File.WriteAllText(manifestFile, MiniJson.Serialize(manifest, true));
 		Console.WriteLine("published " + version + " to " + dir);

@@ -6,7 +6,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -18,6 +20,15 @@ using Xunit;
 
 static class Temp
 {
+	public static int Port()
+	{
+		var l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+
 	public static string Dir()
 	{
 		var d = Path.Combine(Path.GetTempPath(), "lorveto-tests", Guid.NewGuid().ToString("N"));
@@ -189,4 +200,64 @@ static class Ui
 		Wait.Until(() => (f = Do(() => Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && (which == null || which(x))))) != null);
 		return f;
 	}
+}
+
+/// <summary>The host's stand-in (stubs/Host) serving a folder of its own on a free loopback port.</summary>
+sealed class HostStandIn : IDisposable
+{
+	public readonly string Site = Temp.Dir();
+	public readonly int Port = Temp.Port();
+	readonly Process p;
+	readonly StringBuilder output = new StringBuilder();
+
+	public HostStandIn()
+	{
+		p = Proc.Start("Host.exe serve --port " + Port + " --dir " + Site, LauncherCopy.Bin);
+		p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+		p.BeginOutputReadLine();
+		Wait.Until(() => Output.Contains("serving"));
+	}
+
+	public string Root { get { return "http://127.0.0.1:" + Port + "/"; } }
+	public string Output { get { lock (output) return output.ToString(); } }
+	public AuthConfig Auth { get { return AuthConfig.From(MiniJson.ParseObject("{\"userPoolId\":\"local_" + Port + "\",\"clientId\":\"launcher\",\"endpoint\":\"" + Root + "cognito/\"}")); } }
+
+	public void Publish(string build, string version)
+	{
+		var pub = Proc.Start("Host.exe publish " + build + " " + version + " --port " + Port + " --dir " + Site, LauncherCopy.Bin);
+		Assert.True(pub.WaitForExit(60000));
+		Assert.Equal(0, pub.ExitCode);
+	}
+
+	/// <summary>The <paramref name="n"/>-th code "e-mailed" to <paramref name="email"/>, once it has been.</summary>
+	public string Code(string email, int n = 1)
+	{
+		MatchCollection codes = null;
+		Wait.Until(() => (codes = Regex.Matches(Output, Regex.Escape("[cognito] code for " + email + ": ") + "(\\d{6})")).Count >= n);
+		return codes[n - 1].Groups[1].Value;
+	}
+
+	/// <summary>What an operator does: an action of the user pool's API, such as AdminAddUserToGroup.</summary>
+	public void Admin(string action, string json)
+	{
+		using (var http = new HttpClient())
+		{
+			var req = new HttpRequestMessage(HttpMethod.Post, Root + "cognito/") { Content = new StringContent(json) };
+			req.Headers.Add("X-Amz-Target", "AWSCognitoIdentityProviderService." + action);
+			Assert.True(http.SendAsync(req).Result.IsSuccessStatusCode);
+		}
+	}
+
+	public void Approve(string email) { Admin("AdminAddUserToGroup", "{\"Username\":\"" + email + "\",\"GroupName\":\"approved\"}"); }
+
+	/// <summary>A confirmed user with password "password1", signed in.</summary>
+	public Tokens User(string email)
+	{
+		var c = new Cognito(Auth);
+		c.SignUp(email, "password1", email.Substring(0, email.IndexOf('@'))).Wait();
+		c.ConfirmSignUp(email, Code(email)).Wait();
+		return c.SignIn(email, "password1").Result.Tokens;
+	}
+
+	public void Dispose() { try { p.Kill(); } catch (InvalidOperationException) { } }
 }
