@@ -78,9 +78,9 @@ class LauncherCopy
 	public (int code, string output) Run(params string[] args)
 	{
 		var p = Proc.Start("FentaTec.exe " + string.Join(" ", args), Dir);
-		string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-		Assert.True(p.WaitForExit(120000), "the launcher did not finish: " + output);
-		return (p.ExitCode, output);
+		var output = p.StandardOutput.ReadToEndAsync();
+		Assert.True(p.WaitForExit(120000), "the launcher did not finish");
+		return (p.ExitCode, output.Result + p.StandardError.ReadToEnd());
 	}
 }
 
@@ -109,7 +109,7 @@ static class Wait
 	public static string Started(string game)
 	{
 		var f = Path.Combine(game, "started.txt");
-		Until(() => File.Exists(f));
+		Until(() => File.Exists(f) && File.ReadAllText(f).EndsWith("\n"));
 		return File.ReadAllText(f);
 	}
 }
@@ -167,7 +167,12 @@ static class Ui
 		return c;
 	}
 
-	public static T Do<T>(Func<T> f) { return (T)marshal.Invoke(f); }
+	public static T Do<T>(Func<T> f)
+	{
+		var call = marshal.BeginInvoke(f);
+		Assert.True(call.AsyncWaitHandle.WaitOne(60000), "the UI thread is stuck");
+		return (T)marshal.EndInvoke(call);
+	}
 
 	/// <summary>Returns at once, for what opens a modal window.</summary>
 	public static void Post(Action a) { marshal.BeginInvoke(a); }

@@ -207,24 +207,25 @@ public class HostedTests
 			File.WriteAllText(Path.Combine(dir, "launcher.json"), "{\"manifest\":\"" + host.Root + "manifest.json\"}");
 			host.Publish(Builds.Make(1), "1.0");
 			var up = new Updater(dir);
-			var m = await up.FetchManifest(CancellationToken.None);
+			var ct = new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token;
+			var m = await up.FetchManifest(ct);
 			Account.Configure(m.Auth);
 			AuthSession.File = Path.Combine(dir, "session.json");
 
 			Account.SignedInWith(host.User("fay@example.org"));
-			var e = await Assert.ThrowsAsync<InvalidOperationException>(() => up.Update(m, null, CancellationToken.None));
+			var e = await Assert.ThrowsAsync<InvalidOperationException>(() => up.Update(m, null, ct));
 			Assert.Equal("Your account hasn't been approved yet.", e.Message);
 
 			var forged = host.User("gil@example.org");
 			forged.IdToken = Fake.Jwt("{\"sub\":\"x\",\"email\":\"gil@example.org\",\"cognito:groups\":[\"approved\"]}");
 			Account.SignedInWith(forged);
-			e = await Assert.ThrowsAsync<InvalidOperationException>(() => up.Update(m, null, CancellationToken.None));
+			e = await Assert.ThrowsAsync<InvalidOperationException>(() => up.Update(m, null, ct));
 			Assert.Equal("Your sign-in has expired — sign in again.", e.Message);
 
 			host.Approve("fay@example.org");
 			Account.SignedInWith(await Account.Cognito.SignIn("fay@example.org", "password1").ContinueWith(t => t.Result.Tokens));
 			m.Url = "missing.zip";
-			var nf = await Assert.ThrowsAsync<FileNotFoundException>(() => up.Update(m, null, CancellationToken.None));
+			var nf = await Assert.ThrowsAsync<FileNotFoundException>(() => up.Update(m, null, ct));
 			Assert.Equal("Not on the host: /?file=missing.zip", nf.Message);
 		}
 	}

@@ -103,6 +103,7 @@ namespace FentaTec {
         protected override async void OnShown(EventArgs e) {
             base.OnShown(e);
             progress = new Progress<(string stage, double frac)>(p => {
+                if (state != UpdateState.Working) return;  // a late report must not cover the outcome
                 status.Text = p.stage;
                 bar.Value = (int)(Math.Max(0, Math.Min(1, p.frac)) * bar.Maximum);
             });
