@@ -45,9 +45,9 @@ namespace FentaTec {
                 AutoSize = false, Bounds = new Rectangle(Px(24), Px(14), Px(220), Px(40))
             };
             who = new Label { ForeColor = LoginForm.Dim, AutoSize = true, Margin = new Padding(0, Px(6), 0, 0) };
-            signIn = Link("Sign in", SignIn);
-            signOut = Link("Sign out", async () => { lastEmail = Account.Current?.Email; await Account.SignOut(); RenderAccount(); });
-            rename = Link("Change name", ChangeName);
+            signIn = LoginForm.Link("Sign in", SignIn);
+            signOut = LoginForm.Link("Sign out", async () => { lastEmail = Account.Current?.Email; await Account.SignOut(); RenderAccount(); });
+            rename = LoginForm.Link("Change name", ChangeName);
             var account = new FlowLayoutPanel {
                 FlowDirection = FlowDirection.RightToLeft, WrapContents = false,
                 Bounds = new Rectangle(Px(236), Px(18), Px(356), Px(30))
@@ -67,7 +67,7 @@ namespace FentaTec {
             menu.Items.Add(keepOpen);
             menu.Items.Add("Open the game folder", null, (s, e) => Platform.OpenFolder(updater.InstallDir));
             menu.Items.Add("Open the log", null, (s, e) => Platform.OpenLog());
-            gear = Link("⚙", () => menu.Show(gear, new Point(0, gear.Height)));
+            gear = LoginForm.Link("⚙", () => menu.Show(gear, new Point(0, gear.Height)));
             gear.ContextMenuStrip = menu;
             gear.AutoSize = false;
             gear.Bounds = new Rectangle(Px(596), Px(14), Px(32), Px(30));
@@ -109,16 +109,6 @@ namespace FentaTec {
             });
             recheck.Start();
             await Check();
-        }
-
-        Button Link(string text, Action click) {
-            var b = new Button {
-                Text = text, FlatStyle = FlatStyle.Flat, ForeColor = LoginForm.Dim, BackColor = LoginForm.Ink,
-                AutoSize = true, TabStop = false, Cursor = Cursors.Hand,
-                FlatAppearance = { BorderSize = 0, MouseOverBackColor = LoginForm.Ink }
-            };
-            b.Click += (s, e) => click();
-            return b;
         }
 
         /// <summary>Fetches the manifest and the account, then shows what can be done.</summary>

@@ -122,7 +122,7 @@ namespace FentaTec {
             return t;
         }
 
-        Button Link(string text, Action click) {
+        internal static Button Link(string text, Action click) {
             var b = new Button {
                 Text = text, FlatStyle = FlatStyle.Flat, ForeColor = Dim, BackColor = Ink,
                 AutoSize = true, TabStop = false, Cursor = Cursors.Hand,
