@@ -122,13 +122,13 @@ public class HostedTests
 		using (var host = new HostStandIn())
 		{
 			string dir = Temp.Dir();
-			File.WriteAllText(Path.Combine(dir, "launcher.json"), "{\"manifest\":\"" + host.Root + "manifest.json\"}");
+			WindowTests.Source(dir, host.Root + "manifest.json");
 			host.Publish(Builds.Make(1), "1.0");
 			AuthSession.File = Path.Combine(dir, "session.json");
 			var saved = host.User("dee@example.org");
 			AuthSession.Save(saved);
 
-			var w = Ui.Do(() => { var f = new LauncherForm(new Updater(dir)); f.Show(); return f; });
+			var w = WindowTests.Open(dir);
 			Ui.WaitFor(w, "dee · waiting for approval");
 			Assert.NotEqual(saved.IdToken, AuthSession.Load().IdToken);
 			Ui.Click(w, "INSTALL");
@@ -204,7 +204,7 @@ public class HostedTests
 		using (var host = new HostStandIn())
 		{
 			string dir = Temp.Dir();
-			File.WriteAllText(Path.Combine(dir, "launcher.json"), "{\"manifest\":\"" + host.Root + "manifest.json\"}");
+			WindowTests.Source(dir, host.Root + "manifest.json");
 			host.Publish(Builds.Make(1), "1.0");
 			var up = new Updater(dir);
 			var ct = new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token;

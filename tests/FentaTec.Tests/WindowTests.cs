@@ -18,9 +18,9 @@ public class WindowTests
 		typeof(Account).GetProperty("Current").SetValue(null, null);
 	}
 
-	static LauncherForm Open(string dir) { return Ui.Do(() => { var w = new LauncherForm(new Updater(dir)); w.Show(); return w; }); }
+	internal static LauncherForm Open(string dir) { return Ui.Do(() => { var w = new LauncherForm(new Updater(dir)); w.Show(); return w; }); }
 
-	static void Source(string dir, string manifest) { File.WriteAllText(Path.Combine(dir, "launcher.json"), MiniJson.Serialize(new System.Collections.Generic.Dictionary<string, object> { { "manifest", manifest } })); }
+	internal static void Source(string dir, string manifest) { File.WriteAllText(Path.Combine(dir, "launcher.json"), MiniJson.Serialize(new System.Collections.Generic.Dictionary<string, object> { { "manifest", manifest } })); }
 
 	[Fact]
 	public void WindowInstallsUpdatesPlaysAndShowsWhatsNew()
