@@ -40,6 +40,14 @@ public class LauncherTests
 		Assert.Equal(0, r.code);
 		Assert.Contains("Lorveto 1.1 started", Wait.Started(l.Game));
 
+		// An install folder on another volume than the launcher (/dev/shm is a tmpfs).
+		var far = new LauncherCopy();
+		string shm = "/dev/shm/lorveto-" + Guid.NewGuid().ToString("N"), game = shm + "/Game";
+		File.WriteAllText(Path.Combine(far.Dir, "launcher.json"), "{\"installDir\":\"" + game + "\"}");
+		Assert.Equal(0, far.Run("--update", "--manifest", man).code);
+		Assert.Equal("1.1", new Updater(far.Dir).InstalledVersion());
+		Directory.Delete(shm, true);
+
 		Builds.Publish(site, "1.2", Builds.Make(3), sha256: new string('0', 64));
 		r = l.Run("--update", "--manifest", man);
 		Assert.Equal(1, r.code);

@@ -17,7 +17,8 @@ namespace FentaTec
     /// Checks for / downloads / installs the game.
     ///
     /// Layout: the configured install folder — the installed game
-    ///         exe dir/.update/zip + extract work area (cleaned up)
+    ///         exe dir/.update/zip + work area (cleaned up)
+    ///         .update/new + .update/old beside the install folder, on its volume
     /// Swap is done by renaming the old dir to .update/old (one rename), then the new dir
     /// into place (another rename) — never a half-copied tree.
     /// </summary>
@@ -249,7 +250,10 @@ namespace FentaTec
                 throw new InvalidOperationException("Lorveto is still running — close the game, then update.");
             Directory.CreateDirectory(WorkDir);
             string zip = Path.Combine(WorkDir, "Lorveto-" + m.Version + ".zip");
-            string newDir = Path.Combine(WorkDir, "new"), oldDir = Path.Combine(WorkDir, "old");
+            // The swap renames, and a rename can't cross volumes: new/ and old/ sit in a .update
+            // beside the install folder, on its volume (for the default "Game" that is WorkDir).
+            string swapDir = Path.Combine(Path.GetDirectoryName(InstallDir.TrimEnd('\\', '/')), ".update");
+            string newDir = Path.Combine(swapDir, "new"), oldDir = Path.Combine(swapDir, "old");
 
             // Grab fast, verify once at the end (not twice around a multi-minute download).
             // Keep a previously-downloaded zip if its checksum still matches the manifest.
