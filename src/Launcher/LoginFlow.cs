@@ -18,7 +18,7 @@ namespace FentaTec
 	{
 		public enum Step { Login, NewPassword, ResetRequest, ResetConfirm, SignUp, ConfirmSignUp }
 
-		private readonly Cognito  c;
+		private readonly Cognito  cognito;
 		private string            challengeSession;
 		private string            pendingPassword;
 
@@ -28,7 +28,7 @@ namespace FentaTec
 
 		public LoginFlow(Cognito cognito, string email = null)
 		{
-			this.c = cognito;
+			this.cognito = cognito;
 			this.Email = email ?? "";
 		}
 
@@ -113,7 +113,7 @@ namespace FentaTec
 
 		public async Task ResendCode()
 		{
-			await c.ResendConfirmationCode(Email).ConfigureAwait(false);
+			await cognito.ResendConfirmationCode(Email).ConfigureAwait(false);
 			Info = "New code sent to " + Email;
 		}
 
@@ -134,7 +134,7 @@ namespace FentaTec
 					if (string.IsNullOrEmpty(password)) throw new AuthException("validation", "Enter your password.");
 					try
 					{
-						var r = await c.SignIn(email, password).ConfigureAwait(false);
+						var r = await cognito.SignIn(email, password).ConfigureAwait(false);
 						if (r.NeedsNewPassword) { challengeSession = r.Session; Current = Step.NewPassword; return null; }
 						return r.Tokens;
 					}
@@ -143,7 +143,7 @@ namespace FentaTec
 						// Never finished confirming: re-send the code and go to the
 						// verification step, signing in with this password afterwards.
 						pendingPassword = password;
-						await c.ResendConfirmationCode(email).ConfigureAwait(false);
+						await cognito.ResendConfirmationCode(email).ConfigureAwait(false);
 						Current = Step.ConfirmSignUp;
 						Info    = "Verification code sent to " + email;
 						return null;
@@ -152,7 +152,7 @@ namespace FentaTec
 				case Step.SignUp:
 					CheckPasswords(password, password2);
 					if (string.IsNullOrWhiteSpace(name)) throw new AuthException("validation", "Choose a display name.");
-					await c.SignUp(email, password, name).ConfigureAwait(false);
+					await cognito.SignUp(email, password, name).ConfigureAwait(false);
 					pendingPassword = password;
 					Current = Step.ConfirmSignUp;
 					Info    = "Verification code sent to " + email;
@@ -160,7 +160,7 @@ namespace FentaTec
 
 				case Step.ConfirmSignUp:
 					if ((code ?? "").Trim().Length < 6) throw new AuthException("validation", "Enter the 6-digit code from the e-mail.");
-					await c.ConfirmSignUp(email, code).ConfigureAwait(false);
+					await cognito.ConfirmSignUp(email, code).ConfigureAwait(false);
 					if (string.IsNullOrEmpty(pendingPassword))
 					{
 						// No password known from this run, so there is nothing to sign in with yet.
@@ -168,16 +168,15 @@ namespace FentaTec
 						Info    = "E-mail verified — sign in.";
 						return null;
 					}
-					return (await c.SignIn(email, pendingPassword).ConfigureAwait(false)).Tokens;
+					return (await cognito.SignIn(email, pendingPassword).ConfigureAwait(false)).Tokens;
 
 				case Step.NewPassword:
 					CheckPasswords(password, password2);
-					var fr = (await c.CompleteNewPassword(email, challengeSession, password, name).ConfigureAwait(false)).Tokens
+					return (await cognito.CompleteNewPassword(email, challengeSession, password, name).ConfigureAwait(false)).Tokens
 						   ?? throw new AuthException("BadResponse", "Unexpected response, try again.");
-					return fr;
 
 				case Step.ResetRequest:
-					await c.ForgotPassword(email).ConfigureAwait(false);
+					await cognito.ForgotPassword(email).ConfigureAwait(false);
 					Current = Step.ResetConfirm;
 					Info    = "Code sent to " + email;
 					return null;
@@ -185,8 +184,8 @@ namespace FentaTec
 				case Step.ResetConfirm:
 					if ((code ?? "").Trim().Length < 6) throw new AuthException("validation", "Enter the 6-digit code from the e-mail.");
 					CheckPasswords(password, password2);
-					await c.ConfirmForgotPassword(email, code, password).ConfigureAwait(false);
-					var r2 = await c.SignIn(email, password).ConfigureAwait(false);
+					await cognito.ConfirmForgotPassword(email, code, password).ConfigureAwait(false);
+					var r2 = await cognito.SignIn(email, password).ConfigureAwait(false);
 					if (r2.NeedsNewPassword) { challengeSession = r2.Session; Current = Step.NewPassword; return null; }
 					return r2.Tokens;
 
