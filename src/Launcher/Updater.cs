@@ -72,7 +72,7 @@ namespace FentaTec
 
         public bool IsInstalled(Manifest m = null)
         {
-            string exe = m?.Exe ?? "Lorveto.exe";
+            string exe = m?.Exe ?? Platform.DefaultExe;
             return Platform.Exists(Path.Combine(InstallDir, exe));
         }
 
@@ -711,7 +711,7 @@ namespace FentaTec
 
         public Process Launch(Manifest m)
         {
-            string exe = Path.Combine(InstallDir, m?.Exe ?? "Lorveto.exe");
+            string exe = Path.Combine(InstallDir, m?.Exe ?? Platform.DefaultExe);
             if (!Platform.Exists(exe)) throw new FileNotFoundException("Game not installed.", exe);
             Log.Write("launch " + exe);
             return Platform.Launch(exe, InstallDir);
