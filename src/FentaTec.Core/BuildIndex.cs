@@ -81,9 +81,9 @@ namespace Lorveto.Core
 
 		public string ToJson(bool indented)
 		{
-			var files = Files.Select(f => (object)new Dictionary<string, object> {
+			var files = Files.Select(f => new Dictionary<string, object> {
 				{ "path", f.Path }, { "size", f.Size }, { "mtime", f.Mtime }, { "hash", f.Hash },
-				{ "chunks", f.Chunks.Select(c => (object)new Dictionary<string, object> { { "hash", c.Hash }, { "offset", c.Offset }, { "length", c.Length } }).ToList() },
+				{ "chunks", f.Chunks.Select(c => new Dictionary<string, object> { { "hash", c.Hash }, { "offset", c.Offset }, { "length", c.Length } }).ToList() },
 			}).ToList();
 			return MiniJson.Serialize(new Dictionary<string, object> { { "version", Version }, { "exe", Exe }, { "files", files } }, indented);
 		}

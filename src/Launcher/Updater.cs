@@ -444,7 +444,7 @@ namespace FentaTec
                 var urls = new Dictionary<string, string>(StringComparer.Ordinal);
                 for (int i = 0; i < pending.Count; i += 1000)
                 {
-                    var json = await Api(m, HttpMethod.Post, "/", MiniJson.Serialize(new Dictionary<string, object> { ["chunks"] = pending.Skip(i).Take(1000).Cast<object>().ToList() }), ct).ConfigureAwait(false);
+                    var json = await Api(m, HttpMethod.Post, "/", MiniJson.Serialize(new Dictionary<string, object> { ["chunks"] = pending.Skip(i).Take(1000).ToList() }), ct).ConfigureAwait(false);
                     foreach (var kv in MiniJson.Obj(json, "urls") ?? new Dictionary<string, object>()) if (kv.Value is string u) urls[kv.Key] = u;
                 }
                 if (urls.Count < pending.Count) throw new InvalidDataException("download service did not return a URL for every chunk");

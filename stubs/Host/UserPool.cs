@@ -140,7 +140,7 @@ sealed class UserPool
 		var result = new Dictionary<string, object>
 		{
 			{ "IdToken", Token(new Dictionary<string, object> { { "sub", u.Sub }, { "email", u.Email }, { "name", u.Name ?? "" },
-				{ "cognito:groups", u.Groups.Cast<object>().ToList() }, { "token_use", "id" }, { "exp", exp }, { "jti", Guid.NewGuid().ToString() } }) },
+				{ "cognito:groups", u.Groups.ToList() }, { "token_use", "id" }, { "exp", exp }, { "jti", Guid.NewGuid().ToString() } }) },
 			{ "AccessToken", Token(new Dictionary<string, object> { { "sub", u.Sub }, { "username", u.Email }, { "token_use", "access" }, { "exp", exp } }) },
 			{ "ExpiresIn", ExpiresIn },
 			{ "TokenType", "Bearer" },

@@ -77,7 +77,7 @@ namespace FentaTec {
             if (build != null) {
                 m.Url = MiniJson.Str(build, "url");
                 m.Sha256 = MiniJson.Str(build, "sha256");
-                m.Size = (long)MiniJson.Int(build, "size");
+                m.Size = MiniJson.Int(build, "size");
                 m.Exe = MiniJson.Str(build, "exe", Platform.DefaultExe);
                 m.Index = MiniJson.Str(build, "index");
             } else {
