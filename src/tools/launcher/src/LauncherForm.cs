@@ -26,8 +26,8 @@ namespace FentaTec {
         IProgress<(string stage, double frac)> progress;
         string lastEmail;
 
-        float S { get { using (var g = CreateGraphics()) return g.DpiX / 96f; } }
-        int Px(float v) => (int)Math.Round(v * S);
+        float DpiScale { get { using (var g = CreateGraphics()) return g.DpiX / 96f; } }
+        int Px(float v) => (int)Math.Round(v * DpiScale);
 
         public LauncherForm(Updater updater) {
             this.updater = updater;

@@ -22,8 +22,8 @@ namespace FentaTec {
         readonly Button primary, back, forgot, cancel, signup, resend;
         bool busy;
 
-        float S { get { using (var g = CreateGraphics()) return g.DpiX / 96f; } }
-        int Px(float v) => (int)Math.Round(v * S);
+        float DpiScale { get { using (var g = CreateGraphics()) return g.DpiX / 96f; } }
+        int Px(float v) => (int)Math.Round(v * DpiScale);
 
         public LoginForm(Cognito cognito, string email, Font bodyFont, Font headFont) {
             flow = new LoginFlow(cognito, email);
