@@ -59,7 +59,9 @@ namespace FentaTec
 		public static async Task<Tokens> Fresh(TimeSpan minLeft)
 		{
 			if (!Required) return Current;
+			bool was = SignedIn;
 			var t = await AuthSession.LoadValid(Cognito, minLeft).ConfigureAwait(false);
+			if (was && !SignedIn) { AuthSession.Clear(); return null; }  // signed out meanwhile: a refresh must not bring the session back
 			Set(t);
 			return t;
 		}
@@ -80,6 +82,7 @@ namespace FentaTec
 			try
 			{
 				var t = await Cognito.Refresh(Current).ConfigureAwait(false);
+				if (!SignedIn) return false;  // signed out meanwhile: the refresh must not bring the session back
 				AuthSession.Save(t);
 				Set(t);
 			}

@@ -146,8 +146,10 @@ public class HostedTests
 			Ui.WaitFor(w, "Lorveto 1.0 is installed and up to date");
 
 			var before = Account.Current;
-			Ui.Click(w, "Sign out");
+			// A re-check still in flight at sign-out must not bring the session back.
+			var check = Ui.Do(() => { var c = Account.Recheck(); Ui.All(w).OfType<System.Windows.Forms.Button>().First(b => b.Text == "Sign out").PerformClick(); return c; });
 			Ui.WaitFor(w, "Not signed in");
+			Assert.False(check.Result);
 			Assert.False(File.Exists(AuthSession.File));
 			var e = Assert.ThrowsAsync<AuthException>(() => Account.Cognito.Refresh(before)).Result;
 			Assert.Equal("NotAuthorizedException", e.Code);

@@ -54,6 +54,11 @@ public class LauncherTests
 		Assert.Contains("error: Download is corrupt", r.output);
 		Assert.Equal("1.1", new Updater(l.Dir).InstalledVersion());
 
+		// --play on an outdated game updates it first.
+		Builds.Publish(site, "1.3", Builds.Make(4));
+		Assert.Equal(0, l.Run("--play", "--manifest", man).code);
+		Assert.Contains("Lorveto 1.3 started", Wait.Started(l.Game));
+
 		Assert.Equal(1, l.Run("--check", "--manifest", Path.Combine(site, "missing.json")).code);
 	}
 

@@ -89,6 +89,7 @@ public class WindowTests
 		var http = new HttpListener();
 		http.Prefixes.Add("http://127.0.0.1:" + port + "/");
 		http.Start();
+		bool selfUpdate = true;
 		Task.Run(() => {
 			while (http.IsListening)
 			{
@@ -98,7 +99,7 @@ public class WindowTests
 					{
 						if (c.Request.Url.AbsolutePath == "/manifest.json")
 						{
-							var m = Encoding.UTF8.GetBytes("{\"version\":\"1.0\",\"url\":\"slow.zip\",\"size\":10000000}");
+							var m = Encoding.UTF8.GetBytes("{\"version\":\"1.0\",\"url\":\"slow.zip\",\"size\":10000000" + (selfUpdate ? ",\"launcher\":{\"version\":\"2.0\",\"url\":\"slow.exe\"}}" : "}"));
 							c.Response.OutputStream.Write(m, 0, m.Length);
 						}
 						else
@@ -115,6 +116,11 @@ public class WindowTests
 		var dir = Temp.Dir();
 		Source(dir, "http://127.0.0.1:" + port + "/manifest.json");
 		var w = Open(dir);
+		Ui.WaitFor(w, "Updating launcher…");
+		Ui.Click(w, "CANCEL");
+		Wait.Until(() => Ui.Text(w).Contains("TRY AGAIN"), 10);   // well before the download ends
+		selfUpdate = false;
+		Ui.Click(w, "TRY AGAIN");
 		Ui.WaitFor(w, "ready to install");
 		Ui.Click(w, "INSTALL");
 		Ui.WaitFor(w, "Downloading…  ");
