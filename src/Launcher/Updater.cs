@@ -50,6 +50,8 @@ namespace FentaTec
         public readonly Config Cfg;
         public string InstallDir => Path.IsPathRooted(Cfg.InstallDir) ? Cfg.InstallDir : Path.Combine(ExeDir, Cfg.InstallDir);
         private string WorkDir => Path.Combine(ExeDir, ".update");
+        /// <summary>The sweep the last manifest fetch started; what writes into .update waits for it.</summary>
+        private Task sweeping = Task.CompletedTask;
 
         public Updater(string exeDir) { ExeDir = exeDir; Cfg = Config.Load(exeDir); }
 
@@ -106,7 +108,7 @@ namespace FentaTec
             if (!string.IsNullOrEmpty(m.LauncherUrl)) m.LauncherUrl = ResolveRelative(Cfg.ManifestUrl, m.LauncherUrl);
             // Cleanup is invisible housekeeping — never let it delay or break the launch path,
             // and never on the UI thread either (the sweep's directory walk can stall).
-            Task.Run(() => Sweep(m));
+            sweeping = Task.Run(() => Sweep(m));
             return m;
         }
 
@@ -389,6 +391,7 @@ namespace FentaTec
 
         public async Task Update(Manifest m, IProgress<(string stage, double frac)> progress, CancellationToken ct)
         {
+            await sweeping.ConfigureAwait(false);
             Sweep(m); // before anything can abort on the way in (still-running check, failed fetch)
             if (!IsInstalled(m) || string.IsNullOrEmpty(m.Index)) { await Install(m, progress, ct).ConfigureAwait(false); return; }
             try { await DeltaUpdate(m, progress, ct).ConfigureAwait(false); }
@@ -695,6 +698,7 @@ namespace FentaTec
         public async Task SelfUpdate(Manifest m, IProgress<(string stage, double frac)> progress, CancellationToken ct)
         {
             progress?.Report(("Updating launcher…", 0.1));
+            await sweeping.ConfigureAwait(false);
             string fresh = Path.Combine(WorkDir, "launcher-" + m.LauncherVersion + Path.GetExtension(m.LauncherUrl));
             await Fetch(m.LauncherUrl, fresh, new Progress<(long done, long total)>(p => progress?.Report(("Updating launcher…", p.total > 0 ? 0.1 + 0.8 * p.done / p.total : 0.5))), ct).ConfigureAwait(false);
             if (!string.IsNullOrEmpty(m.LauncherSha256) && !string.Equals(Sha256(fresh), m.LauncherSha256, StringComparison.OrdinalIgnoreCase))
