@@ -54,7 +54,7 @@ namespace FentaTec {
 
                 bool inst = up.IsInstalled(m);
                 int cmp = Updater.CompareVersions(m.Version, installed);
-                if (Array.IndexOf(args, "--update") >= 0) {
+                if (Array.IndexOf(args, "--update") >= 0 || Array.IndexOf(args, "--play") >= 0) {
                     if (!inst || cmp > 0 || Array.IndexOf(args, "--force") >= 0) {
                         var prog = new Progress<(string, double)>(p => Console.WriteLine($"  {p.Item2,6:P0}  {p.Item1}"));
                         await up.Update(m, prog, CancellationToken.None);
