@@ -123,8 +123,9 @@ namespace FentaTec {
                     .OrderByDescending(h => h.Version, Comparer<string>.Create(Updater.CompareVersions))
                     .Select(h => h.Version + (h.Date.Length > 0 ? "  ·  " + h.Date : "") + "\r\n" + h.Notes.Replace("\n", "\r\n")));
                 if (updater.LauncherNeedsUpdate(m)) {
+                    cts = new CancellationTokenSource();
                     SetState(UpdateState.Working);
-                    await Task.Run(() => updater.SelfUpdate(m, progress, CancellationToken.None));
+                    await Task.Run(() => updater.SelfUpdate(m, progress, cts.Token));
                     Close();  // the hand-off replaces this exe once it has exited
                     return;
                 }
