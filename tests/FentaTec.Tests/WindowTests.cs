@@ -124,6 +124,12 @@ public class WindowTests
 		Ui.WaitFor(w, "ready to install");
 		Ui.Click(w, "INSTALL");
 		Ui.WaitFor(w, "Downloading…  ");
+		// A new update source during the download is checked once the download ends, not beside it.
+		Menu(w, "Change update source…");
+		var ask = Ui.Open<Form>(f => f.Text == "Update source");
+		Ui.Click(ask, "OK");
+		Wait.Until(() => Ui.Do(() => ask.IsDisposed));
+		Assert.Contains("CANCEL", Ui.Text(w));
 		Ui.Click(w, "CANCEL");
 		Ui.WaitFor(w, "ready to install");
 		Assert.False(Directory.Exists(Path.Combine(dir, "Game")));

@@ -60,7 +60,7 @@ namespace FentaTec {
                 if (loc == null) return;
                 updater.Cfg.ManifestUrl = loc.Trim();
                 updater.Cfg.Save();
-                await Check();
+                if (state != UpdateState.Working) await Check();  // else the running work checks the new source when it ends
             });
             keepOpen = new ToolStripMenuItem("Keep the launcher open after starting the game") { CheckOnClick = true, Checked = updater.Cfg.KeepOpen };
             keepOpen.CheckedChanged += (s, e) => { updater.Cfg.KeepOpen = keepOpen.Checked; updater.Cfg.Save(); };
